@@ -103,7 +103,7 @@ namespace AldeFen.Helper
         public static void CreateErrorFileAndWritErro(Exception ex)
         {
             StreamWriter Wr;
-            string fileName = @"\Error" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
+            string fileName = Path.DirectorySeparatorChar + "Error" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
             if (!File.Exists(FilePath + fileName))
             {
                 Wr = File.CreateText(FilePath + fileName);
