@@ -49,11 +49,12 @@ namespace AldeFen.Tests
         /// </summary>
         protected static void Seed(string startPeriod, DateTime day, DateTime tableMonth)
         {
+            var date = day.ToString("yyyy-MM-dd");
             var employees = new[]
             {
-                new { Code = 1, Id = "101", First = "Sami", Last = "Haddad", Hired = "2019-03-01", Dept = "FO", Job = "Clerk", Total = 9000.0, Basic = 6000.0, Minutes = 570.0, Over = 90.0, Out = "17:30", Day = day.ToString("yyyy-MM-dd") },
-                new { Code = 2, Id = "102", First = "Lina", Last = "Khoury", Hired = "2020-07-15", Dept = "HK", Job = "Attendant", Total = 7200.0, Basic = 4800.0, Minutes = 420.0, Over = 0.0, Out = "15:00", Day = day.ToString("yyyy-MM-dd") },
-                new { Code = 3, Id = "103", First = "Omar", Last = "Nasser", Hired = "2021-01-10", Dept = "FB", Job = "Waiter", Total = 6000.0, Basic = 4500.0, Minutes = 240.0, Over = 0.0, Out = (string)null, Day = day.ToString("yyyy-MM-dd") },
+                new { Code = 1, Id = "101", First = "Sami", Last = "Haddad", Hired = "2019-03-01", Dept = "FO", Job = "Clerk", Total = 9000.0, Basic = 6000.0, Minutes = 570.0, Over = 90.0, Out = "17:30", Day = date },
+                new { Code = 2, Id = "102", First = "Lina", Last = "Khoury", Hired = "2020-07-15", Dept = "HK", Job = "Attendant", Total = 7200.0, Basic = 4800.0, Minutes = 420.0, Over = 0.0, Out = "15:00", Day = date },
+                new { Code = 3, Id = "103", First = "Omar", Last = "Nasser", Hired = "2021-01-10", Dept = "FB", Job = "Waiter", Total = 6000.0, Basic = 4500.0, Minutes = 240.0, Over = 0.0, Out = (string)null, Day = date },
             };
             AppConfiguration.SetConnectionString();
             using (var connection = new SqlConnection(AppConfiguration.AppConnection))

@@ -178,57 +178,49 @@ static void Execute(NpgsqlConnection pg, string sql, List<(string Name, object V
         {
             if (reader.FieldCount == 0)
                 continue;
-            var kinds = Enumerable.Range(0, reader.FieldCount).Select(i => Type.GetTypeCode(reader.GetFieldType(i))).ToArray();
+            // DATETIMN for dates, FLTN for numbers, NVARCHAR for the rest.
+            var types = Enumerable.Range(0, reader.FieldCount).Select(i => Type.GetTypeCode(reader.GetFieldType(i)))
+                .Select(code => code == TypeCode.DateTime ? (byte)0x6F : code >= TypeCode.SByte && code <= TypeCode.Decimal ? (byte)0x6D : (byte)0xE7).ToArray();
             tokens.Write((byte)0x81);
-            tokens.Write((short)kinds.Length);
-            for (int i = 0; i < kinds.Length; i++)
+            tokens.Write((short)types.Length);
+            for (int i = 0; i < types.Length; i++)
             {
                 tokens.Write(0);
                 tokens.Write((short)1);
-                if (kinds[i] == TypeCode.DateTime)
-                    tokens.Write(new byte[] { 0x6F, 8 });
-                else if (kinds[i] >= TypeCode.SByte && kinds[i] <= TypeCode.Decimal)
-                    tokens.Write(new byte[] { 0x6D, 8 });
-                else
-                    tokens.Write(new byte[] { 0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 });
+                tokens.Write(types[i] == 0xE7 ? new byte[] { 0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 } : new byte[] { types[i], 8 });
                 BVarChar(tokens, reader.GetName(i));
             }
             while (reader.Read())
             {
                 rows++;
                 tokens.Write((byte)0xD1);
-                for (int i = 0; i < kinds.Length; i++)
+                for (int i = 0; i < types.Length; i++)
                 {
                     object value = reader.GetValue(i);
                     bool isNull = value is DBNull;
-                    if (kinds[i] == TypeCode.DateTime)
+                    if (types[i] == 0xE7)
                     {
-                        tokens.Write((byte)(isNull ? 0 : 8));
-                        if (isNull)
-                            continue;
+                        var text = isNull ? null : Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
+                        tokens.Write((ushort)(isNull ? 0xFFFF : text.Length));
+                        if (!isNull)
+                            tokens.Write(text);
+                        continue;
+                    }
+                    tokens.Write((byte)(isNull ? 0 : 8));
+                    if (isNull)
+                        continue;
+                    if (types[i] == 0x6D)
+                        tokens.Write(Convert.ToDouble(value));
+                    else
+                    {
                         var date = (DateTime)value;
                         tokens.Write((date.Date - new DateTime(1900, 1, 1)).Days);
                         tokens.Write((uint)(date.TimeOfDay.Ticks * 3 / 100000));
-                    }
-                    else if (kinds[i] >= TypeCode.SByte && kinds[i] <= TypeCode.Decimal)
-                    {
-                        tokens.Write((byte)(isNull ? 0 : 8));
-                        if (!isNull)
-                            tokens.Write(Convert.ToDouble(value));
-                    }
-                    else if (isNull)
-                        tokens.Write((ushort)0xFFFF);
-                    else
-                    {
-                        var text = Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
-                        tokens.Write((ushort)text.Length);
-                        tokens.Write(text);
                     }
                 }
             }
         } while (reader.NextResult());
         Done(tokens, 0x10, Math.Max(rows, reader.RecordsAffected));
-        tokens.Flush();
         ((MemoryStream)tokens.BaseStream).WriteTo(reply.BaseStream);
     }
     catch (Exception ex) when (ex is NpgsqlException || ex is InvalidOperationException)
