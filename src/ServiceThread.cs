@@ -2,12 +2,13 @@ using AldeFen.BLL;
 using AldeFen.Helper;
 using System;
 using System.ComponentModel;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace AldeFen
 {
     /// <summary>
-    /// Windows service that runs two endless loops: the hourly overtime CSV export and the
+    /// Windows service that runs two loops until it stops: the hourly overtime CSV export and the
     /// attendance report export on its own interval.
     /// </summary>
     class ServiceThread : System.ServiceProcess.ServiceBase
@@ -24,6 +25,11 @@ namespace AldeFen
         /// </summary>
         private readonly Object _lockObject = new object();
 
+        /// <summary>
+        /// Cancelled by OnStop: neither loop starts another run after it.
+        /// </summary>
+        private readonly CancellationTokenSource _stopping = new CancellationTokenSource();
+
         #endregion
         public ServiceThread()
         {
@@ -39,6 +45,11 @@ namespace AldeFen
 
         protected override void OnStop()
         {           
+            // A run in progress gets up to 30 seconds to finish, so that its CSV is not left half
+            // written.
+            _stopping.Cancel();
+            if (Monitor.TryEnter(_lockObject, TimeSpan.FromSeconds(30)))
+                Monitor.Exit(_lockObject);
             DisposeTask(ref _processGenerateOvertimeData);
             DisposeTask(ref _processExportCrystalReportToCommaSeparatedValues);
         }
@@ -69,6 +80,8 @@ namespace AldeFen
             {
                 lock (_lockObject)
                 {
+                    if (_stopping.IsCancellationRequested)
+                        return;
                     try
                     {
                         if (VaildWorkingHour)
@@ -97,6 +110,8 @@ namespace AldeFen
             {
                 lock (_lockObject)
                 {
+                    if (_stopping.IsCancellationRequested)
+                        return;
                     try
                     {
                         // One file per day; later runs on the same day overwrite it.

@@ -20,10 +20,11 @@ namespace AldeFen.Tests
             Assert.Equal(3, results.Count);
             var lines = File.ReadAllLines(OvertimeCsv(today));
             Assert.Equal("Property ID,Employee ID,First Name,Last Name,Hire Date,Date,Worked Department,Worked Job/Position,Hourly Rate,Regular Hours,Regular Pay,Overtime Hours,Overtime Pay,Total Hours,Total Pay", lines[0]);
-            // 101's regular hours are capped at the 8-hour shift; 103's single punch zeroes the row.
+            // 101's regular hours are capped at the 8-hour shift and overtime is paid at the hourly
+            // rate; 103's single punch zeroes the row.
             Assert.Equal(new[]
             {
-                $"1904,101,Sami,Haddad,01/03/2019,{today:dd/MM/yyyy},FO,Clerk,37.5,8,300,1.5,0,9.5,300",
+                $"1904,101,Sami,Haddad,01/03/2019,{today:dd/MM/yyyy},FO,Clerk,37.5,8,300,1.5,56.25,9.5,356.25",
                 $"1904,102,Lina,Khoury,15/07/2020,{today:dd/MM/yyyy},HK,Attendant,30,7,240,0,0,7,240",
                 $"1904,103,Omar,Nasser,10/01/2021,{today:dd/MM/yyyy},FB,Waiter,0,0,0,0,0,0,0",
             }, lines.Skip(1).OrderBy(line => line));
@@ -61,13 +62,15 @@ namespace AldeFen.Tests
             Assert.Equal(4, File.ReadAllLines(OvertimeCsv(day)).Length);
         }
 
-        [Fact]
-        public void Failures_AreAppendedToTheDaysErrorFile()
+        [Theory]
+        [InlineData("DatabaseName", "no_such_database", "\"no_such_database\" does not exist")]
+        [InlineData("Password", "wrong", "password authentication failed for user \"app_user\"")]
+        public void Failures_AreAppendedToTheDaysErrorFile(string key, string value, string message)
         {
-            Set("DatabaseName", "no_such_database");
+            Set(key, value);
 
             var error = Assert.Throws<Exception>(() => AppConfiguration.SetConnectionString());
-            Assert.Contains("\"no_such_database\" does not exist", error.InnerException.InnerException.Message);
+            Assert.Contains(message, error.InnerException.InnerException.Message);
             Assert.Empty(new EmployeeInfoRepository().GetEmployeeInfo());
             new EmployeeInfoRepository().GetEmployeeInfo();
 

@@ -41,8 +41,8 @@ namespace AldeFen.Dto
         //Overtime Hours
         public double OvertimeHours { get; set; }
 
-        //Overtime Pay
-        public double OvertimePay { get; set; }
+        //Overtime Pay, at the hourly rate
+        public double OvertimePay { get { return OvertimeHours * HourlyRate; } }
         public string AcTimeIn { get; set; }
 
         public string AcTimeOut { get; set; }

@@ -12,8 +12,8 @@ namespace AldeFen.Helper
     {
         public static string ServerName => ConfigurationManager.AppSettings["ServerName"];
         public static string DatabaseName => ConfigurationManager.AppSettings["DatabaseName"];
-        public static string Password => "YOUR_PASSWORD";
-        public static string UserId => "app_user";
+        public static string Password => ConfigurationManager.AppSettings["Password"];
+        public static string UserId => ConfigurationManager.AppSettings["UserId"];
         public static string PropertyID => ConfigurationManager.AppSettings["PropertyID"];
         public static string BandCodes => ConfigurationManager.AppSettings["BandCodes"];
         public static int HourDelay 
@@ -70,7 +70,7 @@ namespace AldeFen.Helper
         {
             try
             {
-                var connectionString = "data source=" + ServerName + ";initial catalog=" + DatabaseName + ";persist security info=True;Connection Timeout=5600;user id=app_user;password=YOUR_PASSWORD; MultipleActiveResultSets=True;App=EntityFramework;";
+                var connectionString = "data source=" + ServerName + ";initial catalog=" + DatabaseName + ";persist security info=True;Connection Timeout=5600;user id=" + UserId + ";password=" + Password + "; MultipleActiveResultSets=True;App=EntityFramework;";
                 AppConnection = connectionString;
                 CheckConnectionStringValid();
             }

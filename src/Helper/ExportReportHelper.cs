@@ -21,9 +21,15 @@ namespace AldeFen.Helper
             AppConfiguration.SetConnectionString();
 
             var reportDocument = ConfigureReport();
-            reportDocument.ExportToDisk(ExportFormatType.CharacterSeparatedValues, fileName);
-            reportDocument.Close();
-            reportDocument.Dispose();
+            try
+            {
+                reportDocument.ExportToDisk(ExportFormatType.CharacterSeparatedValues, fileName);
+            }
+            finally
+            {
+                reportDocument.Close();
+                reportDocument.Dispose();
+            }
         }
 
         /// <summary>
