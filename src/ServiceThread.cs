@@ -65,14 +65,14 @@ namespace AldeFen
             }
             catch (Exception ex)
             {
-                AppConfiguration.CreateErrorFileAndWritErro(ex);
+                AppConfiguration.CreateErrorFileAndWriteError(ex);
             }
         }
 
         #region method
         /// <summary>
         /// Wakes every hour, but the work only runs when the current hour is allowed by
-        /// VaildWorkingHour. Errors are logged and the loop continues.
+        /// ValidWorkingHour. Errors are logged and the loop continues.
         /// </summary>
         async void ProcessGenerateOvertimeData()
         {
@@ -84,7 +84,7 @@ namespace AldeFen
                         return;
                     try
                     {
-                        if (VaildWorkingHour)
+                        if (ValidWorkingHour)
                         {
 
                             AppConfiguration.SetConnectionString();
@@ -94,7 +94,7 @@ namespace AldeFen
                     }
                     catch (Exception ex)
                     {
-                        AppConfiguration.CreateErrorFileAndWritErro(ex);
+                        AppConfiguration.CreateErrorFileAndWriteError(ex);
                     }
                 }
                 // The wait is outside the lock, so the other loop can run meanwhile. The hour
@@ -124,7 +124,7 @@ namespace AldeFen
                     }
                     catch (Exception ex)
                     {
-                        AppConfiguration.CreateErrorFileAndWritErro(ex);
+                        AppConfiguration.CreateErrorFileAndWriteError(ex);
                     }
                 }
                 // HourDelay is 1 when the setting is missing or not a number.
@@ -138,7 +138,7 @@ namespace AldeFen
         /// in its comma-separated list, e.g. "8,14,20". An entry that is not a number makes it
         /// false unless an earlier entry already matched.
         /// </summary>
-        public bool VaildWorkingHour
+        public bool ValidWorkingHour
         {
             get
             {

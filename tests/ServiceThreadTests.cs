@@ -46,11 +46,11 @@ namespace AldeFen.Tests
         [InlineData("{0}", true)]
         [InlineData("{1}", false)]
         [InlineData("x,{0}", false)]
-        public void VaildWorkingHour_AllowsOnlyTheListedHours(string workingInHour, bool expected)
+        public void ValidWorkingHour_AllowsOnlyTheListedHours(string workingInHour, bool expected)
         {
             Set("WorkingInHour", workingInHour == null ? null : string.Format(workingInHour, DateTime.Now.Hour, (DateTime.Now.Hour + 1) % 24));
 
-            Assert.Equal(expected, new ServiceThread().VaildWorkingHour);
+            Assert.Equal(expected, new ServiceThread().ValidWorkingHour);
         }
 
         [Fact]

@@ -86,7 +86,7 @@ namespace AldeFen.BLL
             catch (Exception ex)
             {
 
-                AppConfiguration.CreateErrorFileAndWritErro(ex);
+                AppConfiguration.CreateErrorFileAndWriteError(ex);
             }           
             return results;
         }

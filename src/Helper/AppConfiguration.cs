@@ -100,7 +100,7 @@ namespace AldeFen.Helper
         /// Appends the exception text and a timestamp to FilePath plus "ErrorYYYY-MM-DD.txt", one
         /// file per day. The file is created on the day's first error.
         /// </summary>
-        public static void CreateErrorFileAndWritErro(Exception ex)
+        public static void CreateErrorFileAndWriteError(Exception ex)
         {
             StreamWriter Wr;
             string fileName = Path.DirectorySeparatorChar + "Error" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
