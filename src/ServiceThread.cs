@@ -147,9 +147,9 @@ namespace AldeFen
                     string filters = AppConfiguration.WorkingInHour;
 
                     if (filters == null) { return true; }
-                    string[] FiltersStatus = filters.Split(',');
+                    string[] hours = filters.Split(',');
 
-                    foreach (var item in FiltersStatus)
+                    foreach (var item in hours)
                     {
                         if (DateTime.Now.Hour == Convert.ToInt32(item))
                             return true;

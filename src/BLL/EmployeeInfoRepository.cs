@@ -56,29 +56,29 @@ namespace AldeFen.BLL
                 // cannot be a query parameter, so it is concatenated.
                 var attendTable = "TimeAttend" + tableDate.Year.ToString() + tableDate.Month.ToString("00");
                 var parameters = new Dictionary<string, object>();
-                StringBuilder strAdd = new StringBuilder();
-                strAdd = strAdd.AppendLine("select Employees.SpecialID ,IFWDEmployees.FirstName , IFWDEmployees.LastName,Employees.HiringDate");
-                strAdd = strAdd.AppendLine(",TimeAttend.Date as TimeAttendDate,Employees.DepartmentCode,Employees.PositionCode");
+                StringBuilder query = new StringBuilder();
+                query.AppendLine("select Employees.SpecialID ,IFWDEmployees.FirstName , IFWDEmployees.LastName,Employees.HiringDate");
+                query.AppendLine(",TimeAttend.Date as TimeAttendDate,Employees.DepartmentCode,Employees.PositionCode");
                 // Daily pay is salary / 30; e.g. 9000 gives 300.
-                strAdd = strAdd.AppendLine(", Employees.WorkHoures,(TimeAttend.WorkMinutes/60) as AttendWorkHoures,(Employees.TotalSalary /30 ) as TotalRegularPay");
-                strAdd = strAdd.AppendLine(" ,(Employees.BasicSalary /30 ) as  BasicRegularPay,(TimeAttend.OverMinutes /60) as OvertimeHours");
-                strAdd = strAdd.AppendLine(" ,ShiftsTypes.WorkingHours as ShiftWorkingHour"); 
+                query.AppendLine(", Employees.WorkHoures,(TimeAttend.WorkMinutes/60) as AttendWorkHoures,(Employees.TotalSalary /30 ) as TotalRegularPay");
+                query.AppendLine(" ,(Employees.BasicSalary /30 ) as  BasicRegularPay,(TimeAttend.OverMinutes /60) as OvertimeHours");
+                query.AppendLine(" ,ShiftsTypes.WorkingHours as ShiftWorkingHour"); 
                 // The band subquery and its parameter are added only in BandCodes mode with
                 // BandCodes set. Otherwise BandRegularPay stays 0.
                 if (AppConfiguration.HourlyRateBy == (int)HourlyRateBy.BandCodes && !string.IsNullOrEmpty(AppConfiguration.BandCodes))
                 {
-                    strAdd = strAdd.AppendLine(" ,((select sum(Amount) from Salary_Details WHERE  BandCode in (SELECT val FROM dbo.f_split(@BandCodes, ',')) AND EmployeeCode =Employees.EmployeeCode)/30) as BandRegularPay");
+                    query.AppendLine(" ,((select sum(Amount) from Salary_Details WHERE  BandCode in (SELECT val FROM dbo.f_split(@BandCodes, ',')) AND EmployeeCode =Employees.EmployeeCode)/30) as BandRegularPay");
                     parameters.Add("BandCodes", AppConfiguration.BandCodes.Trim('\''));
                 }
-                strAdd = strAdd.AppendLine(" ,AcTimeIn,AcTimeOut ,ShiftsTypes.ShiftTimeFrom,ShiftsTypes.ShiftTimeTo");
-                strAdd = strAdd.AppendLine("from Employees inner join IFWDEmployees on  IFWDEmployees.EmpID=Employees.SpecialID");
-                strAdd = strAdd.AppendLine("  inner join " + attendTable + " as TimeAttend on  TimeAttend.EmployeeCode=Employees.EmployeeCode");
-                strAdd = strAdd.AppendLine("   inner join ShiftsTypes  on  ShiftsTypes.ShiftCode=TimeAttend.ShiftCode");
-                strAdd = strAdd.AppendLine(" where Employees.SpecialID  not like '[^0-9]' and  VacationCode =0");
+                query.AppendLine(" ,AcTimeIn,AcTimeOut ,ShiftsTypes.ShiftTimeFrom,ShiftsTypes.ShiftTimeTo");
+                query.AppendLine("from Employees inner join IFWDEmployees on  IFWDEmployees.EmpID=Employees.SpecialID");
+                query.AppendLine("  inner join " + attendTable + " as TimeAttend on  TimeAttend.EmployeeCode=Employees.EmployeeCode");
+                query.AppendLine("   inner join ShiftsTypes  on  ShiftsTypes.ShiftCode=TimeAttend.ShiftCode");
+                query.AppendLine(" where Employees.SpecialID  not like '[^0-9]' and  VacationCode =0");
 
-                strAdd = strAdd.AppendLine(" and CONVERT(DATE,  TimeAttend.Date) ='" + attendanceDate.ToString("yyyy-MM-dd") + "'");
+                query.AppendLine(" and CONVERT(DATE,  TimeAttend.Date) ='" + attendanceDate.ToString("yyyy-MM-dd") + "'");
 
-                results = SST.Dapper.DapperDataLayer.Query<EmployeeInfo>(AldeFen.Helper.AppConfiguration.AppConnection, strAdd.ToString(), parameters).ToList();
+                results = SST.Dapper.DapperDataLayer.Query<EmployeeInfo>(AldeFen.Helper.AppConfiguration.AppConnection, query.ToString(), parameters).ToList();
                 // The CSV is written only when the query succeeds. On failure the error is logged
                 // and an empty list is returned.
                 SaveToCsv(results, attendanceDate);

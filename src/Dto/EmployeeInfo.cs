@@ -136,7 +136,7 @@ namespace AldeFen.Dto
         public override string ToString()
         {
 
-            string _ToString =
+            string line =
                          AppConfiguration.PropertyID
                         + "," + SpecialID            //Employee ID
                         + "," + FirstName            //First Name
@@ -147,7 +147,7 @@ namespace AldeFen.Dto
 
             // Values are rounded to 2 places. Rows with one punch are forced to 0 even where the
             // property itself does not check.
-            _ToString += string.Format(",{0},{1},{2},{3},{4},{5},{6}"
+            line += string.Format(",{0},{1},{2},{3},{4},{5},{6}"
                       , DepartmentCode
                       , PositionCode
                       , EmpHaveOneFingerPrint ? 0 : Math.Round(HourlyRate, 2)       //HourlyRate,
@@ -157,10 +157,10 @@ namespace AldeFen.Dto
                       , Math.Round(EmpHaveOneFingerPrint ? 0 : OvertimePay, 2));     //Pay OverTime
 
 
-            _ToString += string.Format(",{0},{1}", Math.Round(EmpHaveOneFingerPrint ? 0 : TotalHours, 2)      //Total Hours
+            line += string.Format(",{0},{1}", Math.Round(EmpHaveOneFingerPrint ? 0 : TotalHours, 2)      //Total Hours
                         , Math.Round(EmpHaveOneFingerPrint ? 0 : TotalPay, 2));     //Total Pay 
 
-            return _ToString;
+            return line;
         }
     }
 }
