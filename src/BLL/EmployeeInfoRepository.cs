@@ -1,4 +1,3 @@
-using AldeFen.BLL;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,12 +24,9 @@ namespace AldeFen.BLL
         /// </summary>
         private DateTime GetTableDate(DateTime attendanceDate,  int startPeriod)
         {
-            int day = startPeriod;
             DateTime tableDate = attendanceDate;
-            if (tableDate.Day >= day && day != 1)
+            if (tableDate.Day >= startPeriod && startPeriod != 1)
                 tableDate = tableDate.AddMonths(1);
-            else
-                tableDate = tableDate.AddMonths(0);
 
             return tableDate;
         }
@@ -78,7 +74,7 @@ namespace AldeFen.BLL
 
                 query.AppendLine(" and CONVERT(DATE,  TimeAttend.Date) ='" + attendanceDate.ToString("yyyy-MM-dd") + "'");
 
-                results = SST.Dapper.DapperDataLayer.Query<EmployeeInfo>(AldeFen.Helper.AppConfiguration.AppConnection, query.ToString(), parameters).ToList();
+                results = SST.Dapper.DapperDataLayer.Query<EmployeeInfo>(AppConfiguration.AppConnection, query.ToString(), parameters).ToList();
                 // The CSV is written only when the query succeeds. On failure the error is logged
                 // and an empty list is returned.
                 SaveToCsv(results, attendanceDate);
@@ -96,7 +92,7 @@ namespace AldeFen.BLL
         /// </summary>
         public static void SaveToCsv(List<EmployeeInfo> results, DateTime attendDate)
         {
-            string filePath = AldeFen.Helper.AppConfiguration.FilePath + "/EmpOverTime_" + attendDate.Date.ToString("yyyyMMdd") + ".csv";
+            string filePath = AppConfiguration.FilePath + "/EmpOverTime_" + attendDate.Date.ToString("yyyyMMdd") + ".csv";
             string folderPath = Path.GetDirectoryName(filePath);
             if (!Directory.Exists(folderPath))
             {

@@ -42,7 +42,7 @@ namespace AldeFen.Helper
             get
             {
                 if (!int.TryParse(ConfigurationManager.AppSettings["HourlyRateBy"], out int hourlyRateBy))
-                    hourlyRateBy = 1;
+                    hourlyRateBy = (int)Helper.HourlyRateBy.TotalSalary;
                 return hourlyRateBy;
             }
         }

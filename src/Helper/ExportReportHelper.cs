@@ -1,6 +1,5 @@
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.Shared;
-using AldeFen.Helper;
 using System;
 using System.Collections.Generic;
 using System.IO;
